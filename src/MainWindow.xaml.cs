@@ -32,7 +32,8 @@ namespace RemoteControl.Desktop
         
         // 文件管理
         private ObservableCollection<RemoteControl.Desktop.Models.FileInfo> _filesList = new ObservableCollection<RemoteControl.Desktop.Models.FileInfo>();
-        private string _filesDirectory = "";
+        // 上传目录：FileUploadPath，为空时为Downloads下的RemoteControl目录；设置页修改后立即生效
+        private string _filesDirectory => _settingsService.Settings.GetUploadDirectory();
         
         // 验证码
         private System.Timers.Timer? _verificationCodeTimer;
@@ -438,12 +439,6 @@ namespace RemoteControl.Desktop
         // 文件管理方法
         private void InitializeFileManagement()
         {
-            // 获取Downloads文件夹下的RemoteControl目录
-            var downloadsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
-            // The file list always reads this fixed Downloads\RemoteControl folder, even when
-            // FileUploadPath names another folder.
-            _filesDirectory = Path.Combine(downloadsPath, "RemoteControl");
-            
             // 确保目录存在
             if (!Directory.Exists(_filesDirectory))
             {
@@ -582,8 +577,6 @@ namespace RemoteControl.Desktop
                 
                 // 获取当前服务器端口（如果正在运行）
                 var currentPort = _server.IsRunning ? GetCurrentServerPort() : -1;
-                // currentPort is read from the same settings object that the port box edits, so it
-                // already holds the new value and portChanged comes out false in the code shown.
                 var portChanged = currentPort != -1 && currentPort != _settingsService.Settings.Port;
                 
                 // 设置输入模拟器的剪切板文本保留选项
@@ -645,8 +638,8 @@ namespace RemoteControl.Desktop
         {
             try
             {
-                // 由于SimpleServer内部使用设置服务的端口，我们可以从设置服务获取
-                return _settingsService.Settings.Port;
+                // 端口框已改动设置中的端口，正在监听的端口由服务器自己保存
+                return _server.Port;
             }
             catch
             {

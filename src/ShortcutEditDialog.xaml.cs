@@ -167,12 +167,15 @@ namespace RemoteControl.Desktop
             // 阻止所有按键传递到其他控件
             e.Handled = true;
             
+            // Alt and keys pressed while Alt is held arrive as Key.System, with the real key in SystemKey.
+            var key = e.Key == Key.System ? e.SystemKey : e.Key;
+            
             // Auto-repeat from a held key fires repeated KeyDown events; the set check keeps the
             // text and validation from rebuilding for each one.
-            if (!_pressedKeys.Contains(e.Key))
+            if (!_pressedKeys.Contains(key))
             {
-                _pressedKeys.Add(e.Key);
-                Console.WriteLine($"录制到按键: {e.Key}");
+                _pressedKeys.Add(key);
+                Console.WriteLine($"录制到按键: {key}");
                 
                 // 生成快捷键字符串并显示
                 var shortcutString = GenerateShortcutString();
@@ -189,11 +192,12 @@ namespace RemoteControl.Desktop
 
             // 阻止所有按键传递到其他控件
             e.Handled = true;
+            var key = e.Key == Key.System ? e.SystemKey : e.Key;
 
-            if (!_pressedKeys.Contains(e.Key))
+            if (!_pressedKeys.Contains(key))
             {
-                _pressedKeys.Add(e.Key);
-                Console.WriteLine($"录制到按键: {e.Key}");
+                _pressedKeys.Add(key);
+                Console.WriteLine($"录制到按键: {key}");
             }
 
             // 生成快捷键字符串并显示
