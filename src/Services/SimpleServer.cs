@@ -136,7 +136,7 @@ namespace RemoteControl.Desktop.Services
                 return;
             }
 
-            var ruleName = $"LynkCtrl Port {Port}";
+            var ruleName = $"RemoteControl Port {Port}";
             try
             {
                 // 先删除同名规则，避免每次启动都添加一条重复的规则
