@@ -146,7 +146,7 @@ namespace RemoteControl.Desktop
             {
                 // Uses the detected LAN address, not localhost, so the local browser goes through
                 // the same route a phone would use.
-                var url = $"http://{GetLocalIPAddress()}:{_settingsService.Settings.Port}";
+                var url = $"http://{GetLocalIPAddress()}:{_server.Port}";
                 try
                 {
                     // 使用专用的ProcessStartInfo来打开浏览器
@@ -186,7 +186,7 @@ namespace RemoteControl.Desktop
             // 更新IP地址
             if (isRunning)
             {
-                IpAddressText.Text = $"服务器地址: http://{GetLocalIPAddress()}:{_settingsService.Settings.Port}";
+                IpAddressText.Text = $"服务器地址: http://{GetLocalIPAddress()}:{_server.Port}";
             }
             else
             {
@@ -341,13 +341,13 @@ namespace RemoteControl.Desktop
                 if (_settingsService.Settings.RequireVerificationCode)
                 {
                     // 需要验证码时，使用包含验证码的URL
-                    url = $"http://{GetLocalIPAddress()}:{_settingsService.Settings.Port}?code={_settingsService.Settings.CurrentVerificationCode}";
+                    url = $"http://{GetLocalIPAddress()}:{_server.Port}?code={_settingsService.Settings.CurrentVerificationCode}";
                     QRStatusText.Text = "扫描二维码快速连接（自动验证）";
                 }
                 else
                 {
                     // 不需要验证码时，使用简单URL
-                    url = $"http://{GetLocalIPAddress()}:{_settingsService.Settings.Port}";
+                    url = $"http://{GetLocalIPAddress()}:{_server.Port}";
                     QRStatusText.Text = "扫描二维码快速连接";
                 }
                 
@@ -375,13 +375,13 @@ namespace RemoteControl.Desktop
         {
             try
             {
-                QRCodeGenerator qrGenerator = new QRCodeGenerator();
-                QRCodeData qrCodeData = qrGenerator.CreateQrCode(url, QRCodeGenerator.ECCLevel.Q);
-                QRCode qrCode = new QRCode(qrCodeData);
+                using QRCodeGenerator qrGenerator = new QRCodeGenerator();
+                using QRCodeData qrCodeData = qrGenerator.CreateQrCode(url, QRCodeGenerator.ECCLevel.Q);
+                using QRCode qrCode = new QRCode(qrCodeData);
                 
                 // 20 pixels per QR module; ECC level Q tolerates roughly a quarter of the symbol
                 // being damaged.
-                Bitmap qrCodeImage = qrCode.GetGraphic(20);
+                using Bitmap qrCodeImage = qrCode.GetGraphic(20);
                 
                 // 转换为WPF可用的格式
                 var bitmapImage = ConvertBitmapToBitmapImage(qrCodeImage);
