@@ -105,8 +105,6 @@ namespace RemoteControl.Desktop
             
             // 更新录制按钮外观和文本
             var stopContent = new System.Windows.Controls.TextBlock { Text = "⏹️ 停止" };
-            // OkButton loses IsDefault while recording so Enter is recorded as a key instead of
-            // confirming the dialog.
             RecordButton.Content = stopContent;
             RecordButton.Background = System.Windows.Media.Brushes.Red;
             
@@ -118,12 +116,14 @@ namespace RemoteControl.Desktop
             KeysTextBox.Text = "";
             
             // 禁用确定按钮直到完成录制
+            // OkButton loses IsDefault while recording so Enter is recorded as a key instead of
+            // confirming the dialog.
             OkButton.IsDefault = false;
             
             // 关闭窗口内的键盘导航，确保能捕获所有按键
-            KeyboardNavigation.SetTabNavigation(this, KeyboardNavigationMode.None);
             // Tab and arrow navigation are switched off so those keys reach the handlers instead
             // of moving focus.
+            KeyboardNavigation.SetTabNavigation(this, KeyboardNavigationMode.None);
             KeyboardNavigation.SetDirectionalNavigation(this, KeyboardNavigationMode.None);
             
             // 焦点到窗口本身以接收键盘事件
@@ -141,14 +141,14 @@ namespace RemoteControl.Desktop
             
             // 更新状态提示
             RecordingStatusTextBlock.Text = "录制完成！如需重新录制，请再次点击录制按钮";
-            // Navigation is restored to Local and Cycle, so these modes replace whatever the
-            // window had before the first recording.
             RecordingStatusTextBlock.Foreground = System.Windows.Media.Brushes.LightGreen;
             
             // 恢复确定按钮为默认
             OkButton.IsDefault = true;
             
             // 恢复正常的键盘导航
+            // Navigation is restored to Local and Cycle, so these modes replace whatever the
+            // window had before the first recording.
             KeyboardNavigation.SetTabNavigation(this, KeyboardNavigationMode.Local);
             KeyboardNavigation.SetDirectionalNavigation(this, KeyboardNavigationMode.Cycle);
             
@@ -217,8 +217,8 @@ namespace RemoteControl.Desktop
         }
 
         /// <summary>
-        /// Output puts modifiers first in ctrl, alt, shift, win order of first appearance in the
-        /// set, then other keys, joined by plus; left and right variants collapse to one name. For
+        /// Output puts the modifiers ctrl, alt, shift and win first, in the order the set yields
+        /// them, then other keys, joined by plus; left and right variants collapse to one name. For
         /// example Ctrl, Shift and C pressed gives "ctrl+shift+c".
         /// </summary>
         private string GenerateShortcutString()
