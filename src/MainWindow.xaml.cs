@@ -924,7 +924,7 @@ namespace RemoteControl.Desktop
                     else
                     {
                         // 默认使用下载文件夹下的RemoteControl目录
-                        var downloadsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "RemoteControl");
+                        var downloadsPath = AppSettings.DefaultUploadPath;
                         folderDialog.SelectedPath = downloadsPath;
                     }
                     
